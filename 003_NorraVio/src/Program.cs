@@ -77,15 +77,32 @@ namespace NorraVio
             AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
 
             var plugins = new Dictionary<string, Func<object>>();
-            plugins.Add("chrome", () => { if (!IsHost3Exist()) { return NamedSharePort<ChromeHost>.Instance; } else { return NamedSharePort<ChromeHost5>.Instance; } });
-            plugins.Add("msedge", () => { return NamedSharePort<ChromeEdgeHost>.Instance; });
-            plugins.Add("360se", () => { return NamedSharePort<Chrome360Host>.Instance; });
-            plugins.Add("360chrome", () => { return NamedSharePort<Chrome360CHost>.Instance; });
-            plugins.Add("360ent", () => { return NamedSharePort<Chrome360EntHost>.Instance; });
-            plugins.Add("firefox", () => { return NamedSharePort<FirefoxHost>.Instance; });
-            if (!plugins.ContainsKey(browser))
+            // On Linux the port is published through Ports/Linux, whose slots other processes
+            // reach; Mono keeps Ports/Win's named map inside this process.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                plugins.Add(browser, () => { return new NamedSharePortImpl(new ChromeOtherHost(browserPath)); });
+                plugins.Add("chrome", () => { return Ports.Linux.NamedSharePort<Ports.Linux.ChromeHost>.Instance; });
+                plugins.Add("firefox", () => { return Ports.Linux.NamedSharePort<Ports.Linux.FirefoxHost>.Instance; });
+                plugins.Add("browser360", () => { return Ports.Linux.NamedSharePort<Ports.Linux.Chrome360Host>.Instance; });
+                plugins.Add("qaxbrowser", () => { return Ports.Linux.NamedSharePort<Ports.Linux.ChromeQAXHost>.Instance; });
+                plugins.Add("chromium", () => { return Ports.Linux.NamedSharePort<Ports.Linux.ChromiumHost>.Instance; });
+                if (!plugins.ContainsKey(browser))
+                {
+                    plugins.Add(browser, () => { return new Ports.Linux.NamedSharePortImpl(new Ports.Linux.ChromeOtherHost(browserPath)); });
+                }
+            }
+            else
+            {
+                plugins.Add("chrome", () => { if (!IsHost3Exist()) { return NamedSharePort<ChromeHost>.Instance; } else { return NamedSharePort<ChromeHost5>.Instance; } });
+                plugins.Add("msedge", () => { return NamedSharePort<ChromeEdgeHost>.Instance; });
+                plugins.Add("360se", () => { return NamedSharePort<Chrome360Host>.Instance; });
+                plugins.Add("360chrome", () => { return NamedSharePort<Chrome360CHost>.Instance; });
+                plugins.Add("360ent", () => { return NamedSharePort<Chrome360EntHost>.Instance; });
+                plugins.Add("firefox", () => { return NamedSharePort<FirefoxHost>.Instance; });
+                if (!plugins.ContainsKey(browser))
+                {
+                    plugins.Add(browser, () => { return new NamedSharePortImpl(new ChromeOtherHost(browserPath)); });
+                }
             }
             var pluginMessager = new PluginMessager();
             MessageHandler messagerHandler = new MessageHandler(pluginMessager);

@@ -78,6 +78,7 @@ namespace NorraVio
 
             if ((data != IntPtr.Zero) && (actual_type_return == utf8_string_atom))
             {
+                name = ReadName(data, nitems_return);
                 XFree(data);
                 return Status.Success;
             }
@@ -94,20 +95,22 @@ namespace NorraVio
             bytes_after_return = 0; // number of bytes remaining to be read in the property value; we should get 0
             data = IntPtr.Zero;
 
+            // WM_NAME is most often a STRING, so any type is asked for.
             XGetWindowProperty(display,
                 w,
-                net_wm_name_atom,
+                wm_name_atom,
                 0,
                 long.MaxValue,
                 Bool.False,
-                utf8_string_atom,
+                Atom.None,
                 ref actual_type_return,
                 ref actual_format_return,
                 ref nitems_return,
                 ref bytes_after_return,
                 ref data);
-            if ((data != IntPtr.Zero) && (actual_type_return == utf8_string_atom))
+            if (data != IntPtr.Zero)
             {
+                name = ReadName(data, nitems_return);
                 XFree(data);
                 return Status.Success;
             }
@@ -120,6 +123,13 @@ namespace NorraVio
 
         }
 
+
+        static string ReadName(IntPtr data, ulong length)
+        {
+            var bytes = new byte[length];
+            Marshal.Copy(data, bytes, 0, bytes.Length);
+            return System.Text.Encoding.UTF8.GetString(bytes);
+        }
 
         public static Status XQueryTree(IntPtr display, Window window, ref Window WinRootReturn, ref Window WinParentReturn, out List<Window> ChildrenReturn)
         {
