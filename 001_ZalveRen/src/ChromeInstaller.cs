@@ -765,12 +765,11 @@ namespace ZalveRen
                                 if (toolbar is JArray)
                                 {
                                     JArray list = ((JArray)toolbar);
-                                    // JArray.Contains compares tokens by reference. The string
-                                    // crxId becomes a new JValue, so this check does not match an
-                                    // existing entry by value.
-                                    if (list?.Contains(crxId) == true)
+                                    // JArray.Contains and Remove compare tokens by reference, so
+                                    // the entries are matched by their string value.
+                                    foreach (var pinned in list.Where(t => (string)t == crxId).ToList())
                                     {
-                                        list.Remove(crxId);
+                                        pinned.Remove();
                                     }
                                 }
                             }

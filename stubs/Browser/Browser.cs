@@ -35,6 +35,22 @@ namespace BrowserStandIn
                 Console.Error.WriteLine("usage: mono chrome.exe|firefox.exe PATH/EltaRenMsgHost.exe");
                 return 2;
             }
+            // A browser is known by its program's name, which under Mono is the runtime's own:
+            // the stand-in runs again through a copy of the runtime named chrome or firefox.
+            var role = Path.GetFileNameWithoutExtension(typeof(Browser).Assembly.Location);
+            var runtime = Process.GetCurrentProcess().MainModule.FileName;
+            if (Environment.OSVersion.Platform == PlatformID.Unix && Path.GetFileName(runtime) != role)
+            {
+                var named = Path.Combine(Path.GetTempPath(), "eltaren-browser", role);
+                if (!File.Exists(named))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(named));
+                    File.Copy(runtime, named);
+                }
+                var browser = Process.Start(new ProcessStartInfo(named, "\"" + typeof(Browser).Assembly.Location + "\" \"" + args[0] + "\"") { UseShellExecute = false });
+                browser.WaitForExit();
+                return browser.ExitCode;
+            }
             return new Browser().Run(args[0]);
         }
 
@@ -43,7 +59,7 @@ namespace BrowserStandIn
             // Chrome on Linux passes the caller's origin; Firefox passes the host manifest's path
             // and the extension's id.
             var hostArgs = Process.GetCurrentProcess().ProcessName == "firefox"
-                ? "\"" + Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "", ".mozilla", "native-messaging-hosts", "eltaren_msghost.json") + "\" eltaren@eltaren.com"
+                ? "\"" + Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "", ".mozilla", "native-messaging-hosts", "eltaren_msghost.json") + "\" ibaplnmplhenbbbdcmkjkncbcjdfifdf"
                 : "chrome-extension://ibaplnmplhenbbbdcmkjkncbcjdfifdf/";
             var unix = Environment.OSVersion.Platform == PlatformID.Unix;
             var host = Process.Start(new ProcessStartInfo
