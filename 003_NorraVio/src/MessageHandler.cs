@@ -18,10 +18,20 @@ namespace NorraVio
         /// </summary>
         static readonly ConcurrentDictionary<int, ulong> _windows = new ConcurrentDictionary<int, ulong>();
         readonly PluginMessager _messager;
+        static readonly Xlib.XErrorHandler _ignoreXErrors = (display, errorEvent) => 0;
 
         public MessageHandler(PluginMessager messager)
         {
             _messager = messager;
+            try
+            {
+                // A handle a client names may be of no window: that query fails, not the host.
+                Xlib.XSetErrorHandler(_ignoreXErrors);
+            }
+            catch (DllNotFoundException)
+            {
+                // no libX11 (Windows, or Linux without X): no window is looked up
+            }
         }
 
         /// <summary>
@@ -62,7 +72,7 @@ namespace NorraVio
             try
             {
                 var window = new Xlib.Window((ulong)handle.ToInt64());
-                while (window.Value != 0)
+                while (window.Value != 0 && window.Value != Xlib.InvalidWindow.Value)
                 {
                     var known = _windows.Where(w => w.Value == window.Value).Select(w => (int?)w.Key).FirstOrDefault();
                     if (known != null)

@@ -1,7 +1,19 @@
+using System;
+using System.Runtime.InteropServices;
+
 namespace NorraVio
 {
     public partial class Xlib
     {
+        public delegate int XErrorHandler(IntPtr display, IntPtr errorEvent);
+
+        /// <summary>
+        /// Without a handler of its own libX11 ends the process on the first error, such as a
+        /// window that has gone.
+        /// </summary>
+        [DllImport("libX11.so.6")]
+        public extern static XErrorHandler XSetErrorHandler(XErrorHandler handler);
+
         /// <summary>
         /// The int that libX11 calls return. XGetWindowProperty gives Success (0); most other
         /// calls give a nonzero value when they succeed.
