@@ -55,6 +55,10 @@ namespace EltaRen.Tests
                 var active = Ask("{\"commandName\":\"GetActiveTabId\",\"handle\":" + (int)window["handle"] + ",\"uuid\":\"u-3\"}");
                 Assert.Equal((int)created["tabId"], (int)active["tabId"]);
                 Assert.Contains("{\"commandName\":\"GetActiveTabId\",\"uuid\":\"u-3\",\"windowId\":1,", browser.Requests);
+
+                // A handle of no window is no browser window (-1, the focused one), and the host lives on.
+                Assert.Equal((int)created["tabId"], (int)Ask("{\"commandName\":\"GetActiveTabId\",\"handle\":12345,\"uuid\":\"u-4\"}")["tabId"]);
+                Assert.Contains("\"uuid\":\"u-4\",\"windowId\":-1,", browser.Requests);
             }
 
             Assert.True(browser.Exited);
