@@ -80,6 +80,7 @@ namespace NorraVio
                         return known.Value;
                     }
                     var parent = new Xlib.Window(0);
+                    // XQueryTree gives 0, the value of Status.Success, when it fails.
                     if (display == IntPtr.Zero || Xlib.XQueryParent(display, window, ref parent) == Xlib.Status.Success)
                     {
                         break;
