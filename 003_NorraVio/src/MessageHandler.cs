@@ -104,8 +104,8 @@ namespace NorraVio
         /// </summary>
         static ulong FindWindowByTitle(string title)
         {
-            var display = Xlib.XOpenDisplay(null);
-            if (display == IntPtr.Zero || string.IsNullOrEmpty(title))
+            var display = string.IsNullOrEmpty(title) ? IntPtr.Zero : Xlib.XOpenDisplay(null);
+            if (display == IntPtr.Zero)
             {
                 return 0;
             }
