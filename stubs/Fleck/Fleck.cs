@@ -93,11 +93,11 @@ namespace Fleck
             Action<string> IWebSocketConnection.OnMessage { get => _onMessage; set => _onMessage = value; }
             Action<Exception> IWebSocketConnection.OnError { get => _onError; set => _onError = value; }
 
-            // The endpoint is read when asked: the session is not open yet while the server's
-            // config callback runs.
+            // The endpoint is kept when the session opens: it is not known yet while the server's
+            // config callback runs, and can't be read any more once the socket has closed.
             public IWebSocketConnectionInfo ConnectionInfo => this;
-            public string ClientIpAddress => Context.UserEndPoint.Address.ToString();
-            public int ClientPort => Context.UserEndPoint.Port;
+            public string ClientIpAddress { get; private set; }
+            public int ClientPort { get; private set; }
 
             void IWebSocketConnection.Send(string message)
             {
@@ -114,6 +114,8 @@ namespace Fleck
 
             protected override void OnOpen()
             {
+                ClientIpAddress = Context.UserEndPoint.Address.ToString();
+                ClientPort = Context.UserEndPoint.Port;
                 _onOpen();
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp;
 using Xunit;
@@ -20,7 +21,7 @@ namespace EltaRen.Tests
         {
             var replies = new BlockingCollection<JObject>();
             var closed = false;
-            WebSocket client;
+            WebSocket staying;
             int key;
             var browser = new BrowserRun("chrome");
             using (browser)
@@ -31,10 +32,11 @@ namespace EltaRen.Tests
                 Assert.Equal(browser.Port, new LinuxPorts.NamedSharePortImpl(new LinuxPorts.ChromeHost()).ReadPort());
                 key = NorraVio.Libc.ftok(SlotFile(new LinuxPorts.ChromeHost().NamePrefix), 1);
 
-                client = new WebSocket("ws://127.0.0.1:" + browser.Port);
+                var client = new WebSocket("ws://127.0.0.1:" + browser.Port);
                 client.OnMessage += (s, e) => replies.Add(JObject.Parse(e.Data));
-                client.OnClose += (s, e) => closed = true;
                 client.Connect();
+                Run.Until(() => browser.Log.Contains("Application connected @ 127.0.0.1:"), "the host logs the client");
+                var clientPort = Regex.Match(browser.Log, @"Application connected @ 127\.0\.0\.1:(\d+)").Groups[1].Value;
                 JObject Ask(string command)
                 {
                     client.Send(command);
@@ -59,11 +61,19 @@ namespace EltaRen.Tests
                 // A handle of no window is no browser window (-1, the focused one), and the host lives on.
                 Assert.Equal((int)created["tabId"], (int)Ask("{\"commandName\":\"GetActiveTabId\",\"handle\":12345,\"uuid\":\"u-4\"}")["tabId"]);
                 Assert.Contains("\"uuid\":\"u-4\",\"windowId\":-1,", browser.Requests);
+
+                // A client that leaves is logged and dropped; one that stays is closed by the host.
+                staying = new WebSocket("ws://127.0.0.1:" + browser.Port);
+                staying.OnClose += (s, e) => closed = true;
+                staying.Connect();
+                client.Close();
+                Run.Until(() => browser.Log.Contains("Application closed @ 127.0.0.1:" + clientPort + "\n"), "the host logs the client leaving");
             }
 
             Assert.True(browser.Exited);
             Run.Until(() => closed, "the host closes its clients");
             Assert.Contains("Process exited due to all chrome closed", browser.Log);
+            Assert.DoesNotContain("Close client error", browser.Log);
             Assert.Equal(-1, NorraVio.Libc.shmget(key, UIntPtr.Zero, 0));
         }
 
