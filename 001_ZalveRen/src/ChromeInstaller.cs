@@ -552,7 +552,7 @@ namespace ZalveRen
                                 var exePath = (string)manifestJson["path"];
 
                                 var username = CurrentUserName();
-                                var processes = ProcessExtensions.GetProcessesByUser("uibotmsghost", username);
+                                var processes = ProcessExtensions.GetProcessesByUser("EltaRenMsgHost", username);
                                 foreach (int pid in processes)
                                 {
                                     bool matched = false;
@@ -740,7 +740,7 @@ namespace ZalveRen
                             {
                                 // The whole install signature is dropped, not only the part for
                                 // this extension.
-                                preferencesJson["extensions"]["install_signature"]?.Remove();
+                                preferencesJson["extensions"]["install_signature"]?.Parent.Remove();
                             }
                             catch (Exception) { }
 

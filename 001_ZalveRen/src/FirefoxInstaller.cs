@@ -217,7 +217,7 @@ namespace ZalveRen
                                 var exePath = (string)manifestJson["path"];
 
                                 var username = CurrentUserName();
-                                var processes = ProcessExtensions.GetProcessesByUser("uibotmsghost", username);
+                                var processes = ProcessExtensions.GetProcessesByUser("EltaRenMsgHost", username);
                                 foreach (int pid in processes)
                                 {
                                     bool matched = false;

@@ -67,6 +67,11 @@ namespace ZalveRen
         {
             var destDir = Path.Combine(appDataDir, "EltaRen", "msghost5", browser);
             var exePath = Path.Combine(destDir, "EltaRenMsgHost.exe");
+            if (!File.Exists(Path.Combine(SourceDir, "EltaRenMsgHost.exe")))
+            {
+                Console.WriteLine(@"EltaRenMsgHost.exe not found in " + SourceDir);
+                throw new Exception(Convert.ToString((int)MessageHeader.FailedOnIO));
+            }
             try
             {
                 Console.WriteLine(@"Copy message host to " + destDir);
@@ -91,11 +96,6 @@ namespace ZalveRen
                 throw new Exception(Convert.ToString((int)MessageHeader.FailedOnIO));
             }
 
-            if (!File.Exists(exePath))
-            {
-                Console.WriteLine(@"EltaRenMsgHost.exe not found in " + SourceDir);
-                throw new Exception(Convert.ToString((int)MessageHeader.FailedOnIO));
-            }
             return exePath;
         }
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using System.Text;
 
 namespace ZalveRen
 {
@@ -36,16 +37,23 @@ namespace ZalveRen
 
         /// <summary>
         /// The ids of the processes of that name (without .exe) that belong to user, given as
-        /// DOMAIN\user; the user's name is compared without regard to case.
+        /// DOMAIN\user; the user's name is compared without regard to case. On Linux Mono names
+        /// each program it runs after itself, so a process whose command line runs NAME.exe
+        /// counts too.
         /// </summary>
         public static List<int> GetProcessesByUser(string name, string user)
         {
             var ids = new List<int>();
-            foreach (var process in Process.GetProcessesByName(name))
+            IEnumerable<Process> processes = Process.GetProcessesByName(name);
+            if (Installer.IsUnix)
+            {
+                processes = processes.Concat(Process.GetProcesses().Where(p => RunsExe(p.Id, name)));
+            }
+            foreach (var process in processes)
             {
                 try
                 {
-                    if (string.Equals(OwnerOf(process.Id), user, StringComparison.OrdinalIgnoreCase))
+                    if (!ids.Contains(process.Id) && string.Equals(OwnerOf(process.Id), user, StringComparison.OrdinalIgnoreCase))
                     {
                         ids.Add(process.Id);
                     }
@@ -56,6 +64,14 @@ namespace ZalveRen
                 }
             }
             return ids;
+        }
+
+        static bool RunsExe(int processId, string name)
+        {
+            var image = new StringBuilder(1024);
+            var size = (uint)image.Capacity;
+            return Installer.QueryFullProcessImageName(new IntPtr(processId), 0, image, ref size) &&
+                string.Equals(Path.GetFileName(image.ToString()), name + ".exe", StringComparison.OrdinalIgnoreCase);
         }
 
         static string OwnerOf(int processId)

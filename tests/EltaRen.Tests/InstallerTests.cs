@@ -82,6 +82,10 @@ namespace EltaRen.Tests
 
             Assert.Equal("5.1.2.0", (string)Version("chrome --mv 2")["InstalledVersion"]);
             Assert.Equal("5.1.2.0", (string)Version("chrome --mv 3")["InstalledVersion"]);
+
+            // The installed copy is no stand-in for a host missing from the source.
+            File.Delete(Path.Combine(_source, "EltaRenMsgHost.exe"));
+            Assert.Equal(8, Z("install chrome").Code);
         }
 
         [Fact]
@@ -209,16 +213,41 @@ namespace EltaRen.Tests
         }
 
         [Fact]
-        public void InstallUnpinsTheOldExtensionFromTheToolbar()
+        public void RunningHostStopsTheInstallAndUninstallEndsIt()
+        {
+            Assert.Equal(0, Z("install firefox").Code);
+            var manifest = JObject.Parse(File.ReadAllText(Path.Combine(AppData, "EltaRen", "manifest5_ff.json")));
+            using (var host = Run.Start((string)manifest["path"], "", _home))
+            {
+                try
+                {
+                    Assert.Equal(10, Z("install chrome").Code);
+                    Assert.Equal(16, Z("uninstall firefox").Code);
+                    Assert.True(host.WaitForExit(10000), "uninstall ends the host");
+                }
+                finally
+                {
+                    if (!host.HasExited)
+                    {
+                        host.Kill();
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void InstallUnpinsTheOldExtensionAndDropsTheInstallSignature()
         {
             var profile = Path.Combine(AppData, "Google", "Chrome", "User Data", "Default");
             Directory.CreateDirectory(profile);
             var preferences = Path.Combine(profile, "Preferences");
-            File.WriteAllText(preferences, "{\"extensions\":{\"toolbar\":[\"ibaplnmplhenbbbdcmkjkncbcjdfifdf\",\"keepthisoneaaaaaaaaaaaaaaaaaaaaa\"]}}");
+            File.WriteAllText(preferences, "{\"extensions\":{\"install_signature\":{\"ids\":[]},\"toolbar\":[\"ibaplnmplhenbbbdcmkjkncbcjdfifdf\",\"keepthisoneaaaaaaaaaaaaaaaaaaaaa\"]}}");
 
             Assert.Equal(0, Z("install chrome").Code);
 
-            var toolbar = (JArray)JObject.Parse(File.ReadAllText(preferences))["extensions"]["toolbar"];
+            var extensions = JObject.Parse(File.ReadAllText(preferences))["extensions"];
+            Assert.Null(extensions["install_signature"]);
+            var toolbar = (JArray)extensions["toolbar"];
             Assert.Equal(new[] { "keepthisoneaaaaaaaaaaaaaaaaaaaaa" }, toolbar.Select(t => (string)t));
         }
     }
