@@ -121,6 +121,12 @@ namespace NorraVio
                 var socketInfo = socket.ConnectionInfo;
                 socket.OnOpen = () =>
                 {
+                    // A web page's connection carries its Origin; the host's clients are local programs.
+                    if (!string.IsNullOrEmpty(socketInfo.Origin))
+                    {
+                        socket.Close();
+                        return;
+                    }
                     clientConnetions.TryAdd(socketInfo.ClientPort, socket);
                     WriteLog($"[WsServer] Application connected @ {socketInfo.ClientIpAddress}:{socketInfo.ClientPort}");
                 };
@@ -230,8 +236,9 @@ namespace NorraVio
                                 messagerHandler.HandleCommand(message);
                             }
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
+                            WriteLog(e.ToString());
                         }
 
                     }
@@ -274,6 +281,7 @@ namespace NorraVio
             WriteLog("Process exited due to all " + browser + " closed");
 
             (w as IDisposable).Dispose();
+            GC.KeepAlive(mutex);
         }
 
         private static void CurrentDomain_ProcessExit(object sender, EventArgs e)

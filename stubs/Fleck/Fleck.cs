@@ -26,6 +26,7 @@ namespace Fleck
     {
         string ClientIpAddress { get; }
         int ClientPort { get; }
+        string Origin { get; }
     }
 
     public interface IWebSocketConnection
@@ -98,6 +99,7 @@ namespace Fleck
             public IWebSocketConnectionInfo ConnectionInfo => this;
             public string ClientIpAddress { get; private set; }
             public int ClientPort { get; private set; }
+            public string Origin { get; private set; }
 
             void IWebSocketConnection.Send(string message)
             {
@@ -116,6 +118,7 @@ namespace Fleck
             {
                 ClientIpAddress = Context.UserEndPoint.Address.ToString();
                 ClientPort = Context.UserEndPoint.Port;
+                Origin = Context.Origin;
                 _onOpen();
             }
 

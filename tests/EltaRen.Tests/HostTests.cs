@@ -62,6 +62,13 @@ namespace EltaRen.Tests
                 Assert.Equal((int)created["tabId"], (int)Ask("{\"commandName\":\"GetActiveTabId\",\"handle\":12345,\"uuid\":\"u-4\"}")["tabId"]);
                 Assert.Contains("\"uuid\":\"u-4\",\"windowId\":-1,", browser.Requests);
 
+                // A web page's connection carries its Origin and is closed at once.
+                var page = new WebSocket("ws://127.0.0.1:" + browser.Port) { Origin = "http://example.com" };
+                var pageClosed = false;
+                page.OnClose += (s, e) => pageClosed = true;
+                page.Connect();
+                Run.Until(() => pageClosed, "the host closes a web page's connection");
+
                 // A client that leaves is logged and dropped; one that stays is closed by the host.
                 staying = new WebSocket("ws://127.0.0.1:" + browser.Port);
                 staying.OnClose += (s, e) => closed = true;

@@ -270,7 +270,7 @@ namespace NorraVio.Ports.Linux
                     {
                         // The port is ORed into the low bits without masking, so a value above
                         // 0xFFFF would corrupt the tag.
-                        Marshal.WriteInt32(ptr, _port | MASK);
+                        Marshal.WriteInt32(ptr, port | MASK);
                         Libc.shmdt(ptr);
                         haveSavedPort = true;
                     }

@@ -13,10 +13,12 @@ namespace NorraVio.Ports.Win
             {
                 try
                 {
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Google\\Chrome\\Extensions\\nbacobmbjgnmmdangdadkbjiabhamnco");
-                    if (key != null)
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Google\\Chrome\\Extensions\\nbacobmbjgnmmdangdadkbjiabhamnco"))
                     {
-                        return key.GetValue("version") as string;
+                        if (key != null)
+                        {
+                            return key.GetValue("version") as string;
+                        }
                     }
                 }
                 catch (Exception)
@@ -26,10 +28,12 @@ namespace NorraVio.Ports.Win
 
                 try
                 {
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Google\\Chrome\\Extensions\\dcpbjfdnadeepmhmbbdifjnfhgaaiini");
-                    if (key != null)
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Google\\Chrome\\Extensions\\dcpbjfdnadeepmhmbbdifjnfhgaaiini"))
                     {
-                        return key.GetValue("version") as string;
+                        if (key != null)
+                        {
+                            return key.GetValue("version") as string;
+                        }
                     }
                 }
                 catch (Exception)
@@ -67,11 +71,13 @@ namespace NorraVio.Ports.Win
                 string version = "0.0.0.0";
                 try
                 {
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Mozilla\\NativeMessagingHosts\\eltaren_msghost");
-                    if (key != null)
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Mozilla\\NativeMessagingHosts\\eltaren_msghost"))
                     {
-                        object value = key.GetValue("version");
-                        version = value == null ? "1.0.0.0" : Convert.ToString(value);
+                        if (key != null)
+                        {
+                            object value = key.GetValue("version");
+                            version = value == null ? "1.0.0.0" : Convert.ToString(value);
+                        }
                     }
                 }
                 catch (Exception)

@@ -78,7 +78,7 @@ namespace NorraVio.Ports.Win
                     BinaryWriter writer = new BinaryWriter(viewStream);
                     // Writes 4 bytes at offset 0, the same place ReadPort reads. Ports above
                     // 0xFFFF would spill into the tag.
-                    writer.Write(_port | MASK);
+                    writer.Write(port | MASK);
                 }
             } finally {
                 this._mutex.ReleaseMutex();
