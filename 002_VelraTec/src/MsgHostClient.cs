@@ -139,6 +139,7 @@ namespace VelraTec
                 finally
                 {
                     _webSocket = null;
+                    _websockedConnected = false;
                 }
             }
 
@@ -194,12 +195,16 @@ namespace VelraTec
 
         void EnsureSocketConnected()
         {
-            if (this._webSocket == null || !this._webSocket.IsAlive || !this._websockedConnected)
+            // Callers that find the socket down wait for one connect and then use its socket.
+            lock (_lock)
             {
-                this.ConnectMessagingHost();
-                // The version is re-read after every reconnect because the connected host may now
-                // be a different one.
-                _iHostVersion = int.Parse(_host.Version.Split('.')[0]);
+                if (this._webSocket == null || !this._webSocket.IsAlive || !this._websockedConnected)
+                {
+                    this.ConnectMessagingHost();
+                    // The version is re-read after every reconnect because the connected host may now
+                    // be a different one.
+                    _iHostVersion = int.Parse(_host.Version.Split('.')[0]);
+                }
             }
         }
 
@@ -255,8 +260,7 @@ namespace VelraTec
         int GetRequestId()
         {
 
-            _requestId++;
-            return _requestId;
+            return Interlocked.Increment(ref _requestId);
         }
 
         private void SendCommand(JObject command)
@@ -274,41 +278,44 @@ namespace VelraTec
         void ExecuteCommand(JObject jCommand, Action<JObject> successHandler, Action<JObject> failHandler = null, bool exceptionOnError = false, int iTimeout = 10 * 1000)
         {
             EnsureSocketConnected();
-            ManualResetEvent waiter = new ManualResetEvent(false);
-            // Ids are the counter as a string, e.g. the seventh request is sent with uuid "7".
-            var id = this.GetRequestId().ToString();
-            jCommand["uuid"] = id.ToString();
-            string name = jCommand.Value<string>("commandName");
-            CommandObject commandObj = new CommandObject { Waiter = waiter, ExceptionOnError = exceptionOnError };
-            if (!_commandObjects.ContainsKey(id))
+            using (ManualResetEvent waiter = new ManualResetEvent(false))
             {
-                _commandObjects[id] = commandObj;
-            }
-            SendCommand(jCommand);
-            // On timeout the entry stays in the dictionary, so a late reply is still stored there.
-            if (waiter.WaitOne(iTimeout))
-            {
-                CommandObject obj2;
-                if (_commandObjects.TryRemove(id, out obj2))
+                // Ids are the counter as a string, e.g. the seventh request is sent with uuid "7".
+                var id = this.GetRequestId().ToString();
+                jCommand["uuid"] = id.ToString();
+                string name = jCommand.Value<string>("commandName");
+                CommandObject commandObj = new CommandObject { Waiter = waiter, ExceptionOnError = exceptionOnError };
+                if (!_commandObjects.ContainsKey(id))
                 {
-                    JObject result = obj2.Result;
-                    if (result.ContainsKey("retCode") && result.Value<int>("retCode") == 0)
+                    _commandObjects[id] = commandObj;
+                }
+                SendCommand(jCommand);
+                // On timeout the entry is dropped, so a late reply is ignored.
+                if (waiter.WaitOne(iTimeout))
+                {
+                    CommandObject obj2;
+                    if (_commandObjects.TryRemove(id, out obj2))
                     {
-                        failHandler?.Invoke(result);
+                        JObject result = obj2.Result;
+                        if (result.ContainsKey("retCode") && result.Value<int>("retCode") == 0)
+                        {
+                            failHandler?.Invoke(result);
+                        }
+                        else
+                        {
+                            successHandler(result);
+                        }
                     }
                     else
                     {
-                        successHandler(result);
+                        throw new Exception(string.Format("Command {0} result not existed", name));
                     }
                 }
                 else
                 {
-                    throw new Exception(string.Format("Command {0} result not existed", name));
+                    _commandObjects.TryRemove(id, out _);
+                    throw new Exception(string.Format("Command {0} timeout!", name));
                 }
-            }
-            else
-            {
-                throw new Exception(string.Format("Command {0} timeout!", name));
             }
 
         }
@@ -366,7 +373,7 @@ namespace VelraTec
 
         public void Stop()
         {
-            _webSocket.Close();
+            _webSocket?.Close();
         }
 
         public int GetActiveTabId(int windowHandle = -1)

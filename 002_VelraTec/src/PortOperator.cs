@@ -117,7 +117,7 @@ namespace VelraTec
                 using (var viewStream = this._mmf.CreateViewStream())
                 {
                     var writer = new BinaryWriter(viewStream);
-                    writer.Write(this._port | MASK);
+                    writer.Write(port | MASK);
                 }
             }
             finally

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using EltaRen;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -54,6 +56,17 @@ namespace EltaRen.Tests
 
             _client.CloseTab(second);
             Assert.Equal(new[] { first }, _client.QueryTab("http*://tabs.test/*"));
+
+            // A new client's first commands, started on several threads at once, share one connection.
+            var fresh = new MsgHostClient();
+            var errors = new ConcurrentQueue<Exception>();
+            var threads = Enumerable.Range(0, 4).Select(_ => new Thread(() =>
+            {
+                try { fresh.QueryTab("http*://tabs.test/*"); } catch (Exception e) { errors.Enqueue(e); }
+            })).ToList();
+            threads.ForEach(thread => thread.Start());
+            threads.ForEach(thread => thread.Join());
+            Assert.Empty(errors);
         }
 
         [Fact]
