@@ -45,23 +45,20 @@ namespace VelraTec
                 {
                     // The per-user hive is searched before the 32-bit view of the machine hive, so
                     // a per-user install wins.
-                    using (var machine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
-                    {
-                        var basekeys = new []{ Microsoft.Win32.Registry.CurrentUser, machine };
+                    var basekeys = new []{ Microsoft.Win32.Registry.CurrentUser, Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32) };
 
-                        // Within each hive the MV3 ID is checked before MV2. The first key found ends
-                        // the search, even if its "version" value is missing or not a string, in which
-                        // case null is returned.
-                        foreach(var bk in basekeys){
-                            using (var key = bk.OpenSubKey(path + CRX_ID_MV3)){
-                                if (key != null){
-                                    return key.GetValue("version") as string;
-                                }
+                    // Within each hive the MV3 ID is checked before MV2. The first key found ends
+                    // the search, even if its "version" value is missing or not a string, in which
+                    // case null is returned.
+                    foreach(var bk in basekeys){
+                        using (var key = bk.OpenSubKey(path + CRX_ID_MV3)){
+                            if (key != null){
+                                return key.GetValue("version") as string;
                             }
-                            using (var key = bk.OpenSubKey(path + CRX_ID_MV2)){
-                                if (key != null){
-                                    return key.GetValue("version") as string;
-                                }
+                        }
+                        using (var key = bk.OpenSubKey(path + CRX_ID_MV2)){
+                            if (key != null){
+                                return key.GetValue("version") as string;
                             }
                         }
                     }
