@@ -155,13 +155,15 @@ namespace ZalveRen
                 {
                     if (File.Exists(loc))
                     {
-                        Process process = new Process();
-                        process.StartInfo = new ProcessStartInfo()
+                        using (Process process = new Process())
                         {
-                            FileName = loc,
-                            Arguments = "\"" + crxFile + "\""
-                        };
-                        process.Start();
+                            process.StartInfo = new ProcessStartInfo()
+                            {
+                                FileName = loc,
+                                Arguments = "\"" + crxFile + "\""
+                            };
+                            process.Start();
+                        }
                     }
                 }
                 catch (Exception)

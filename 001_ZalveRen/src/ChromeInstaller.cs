@@ -82,7 +82,8 @@ namespace ZalveRen
                                     // receives that hive's root key.
                                     RegistryApi.LoadFromProfile(sid_, profileDir, delegate (RegistryKey baseKey_)
                                     {
-                                        ClearOldVersion(baseKey_, Path.Combine(profileDir, "AppData", "Local"));
+                                        int cleared = ClearOldVersion(baseKey_, Path.Combine(profileDir, "AppData", "Local"));
+                                        if (cleared != 0) throw new Exception(cleared.ToString());
                                         RemoveAllHost(baseKey_);
                                     });
                                 }
@@ -98,14 +99,16 @@ namespace ZalveRen
                     // example C:\Users\Public. It serves as the shared data root for machine-wide
                     // files.
                     appdataDir = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory)).Parent.FullName;
-                    ClearOldVersion(baseKey, appdataDir);
+                    int cleared = ClearOldVersion(baseKey, appdataDir);
+                    if (cleared != 0) throw new Exception(cleared.ToString());
                     RemoveAllHost(baseKey);
                 }
                 else
                 {
                     // On the per-user path, only the current user's hive and local app data are
                     // cleared.
-                    ClearOldVersion(baseKey, appdataDir);
+                    int cleared = ClearOldVersion(baseKey, appdataDir);
+                    if (cleared != 0) throw new Exception(cleared.ToString());
                     RemoveAllHost(baseKey);
                 }
 

@@ -52,7 +52,8 @@ namespace ZalveRen
                                         // Old entries are cleared before the new ones are written,
                                         // so a switch between MV2 and MV3 never leaves both
                                         // extension IDs registered.
-                                        ClearOldVersion(baseKey, localAppDir);
+                                        int cleared = ClearOldVersion(baseKey, localAppDir);
+                                        if (cleared != 0) throw new Exception(cleared.ToString());
                                         InstallHostFiles(baseKey, localAppDir);
                                         InstallCrxFile(baseKey, localAppDir);
                                     });
@@ -65,7 +66,8 @@ namespace ZalveRen
                 {
                     RegistryKey user_baseKey = Registry.CurrentUser;
                     string localAppDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                    ClearOldVersion(user_baseKey, localAppDir);
+                    int cleared = ClearOldVersion(user_baseKey, localAppDir);
+                    if (cleared != 0) throw new Exception(cleared.ToString());
                     InstallHostFiles(user_baseKey, localAppDir);
                     InstallCrxFile(user_baseKey, localAppDir);
                 }

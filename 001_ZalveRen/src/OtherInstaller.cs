@@ -91,9 +91,9 @@ namespace ZalveRen
                         Installer.SetAccessControl(filterFileName);
                         JObject json = JObject.Parse(File.ReadAllText(filterFileName));
                         string processFilter = json.Value<string>("process_filter");
-                        // The name is only appended when missing, so repeated installs do not
-                        // duplicate it; IndexOf also matches substrings of names already listed.
-                        if (processFilter.IndexOf(fileName) == -1)
+                        // The name is only appended when missing from the comma-separated list, so
+                        // repeated installs do not duplicate it.
+                        if (!processFilter.Split(',').Contains(fileName))
                         {
                             json["process_filter"] = processFilter + "," + fileName;
                             File.WriteAllText(filterFileName, json.ToString());
@@ -232,17 +232,19 @@ namespace ZalveRen
                     {
                         foreach (var subkeyName in progKey.GetSubKeyNames())
                         {
-                            RegistryKey productKey = progKey.OpenSubKey(subkeyName);
-                            string iconPath = (string)productKey.GetValue("DisplayIcon");
-                            if (iconPath != null && iconPath.StartsWith(programPath))
+                            using (RegistryKey productKey = progKey.OpenSubKey(subkeyName))
                             {
-                                var name = (string)productKey.GetValue("DisplayName");
-                                if (!string.IsNullOrEmpty(name))
+                                string iconPath = (string)productKey.GetValue("DisplayIcon");
+                                if (iconPath != null && iconPath.StartsWith(programPath))
                                 {
-                                    displayName = name;
-                                    // The break only leaves the current hive's loop, so a later
-                                    // hive's match can overwrite the name.
-                                    break;
+                                    var name = (string)productKey.GetValue("DisplayName");
+                                    if (!string.IsNullOrEmpty(name))
+                                    {
+                                        displayName = name;
+                                        // The break only leaves the current hive's loop, so a later
+                                        // hive's match can overwrite the name.
+                                        break;
+                                    }
                                 }
                             }
                         }
@@ -287,9 +289,17 @@ namespace ZalveRen
                 if (count == 0 || phicon[0] == IntPtr.Zero)
                     return "";
 
-                Icon icon = Icon.FromHandle(phicon[0]);
-                icon.ToBitmap().Save(outFile, System.Drawing.Imaging.ImageFormat.Png);
-                Installer.DestroyIcon(phicon[0]);
+                try
+                {
+                    using (Bitmap bitmap = Icon.FromHandle(phicon[0]).ToBitmap())
+                    {
+                        bitmap.Save(outFile, System.Drawing.Imaging.ImageFormat.Png);
+                    }
+                }
+                finally
+                {
+                    Installer.DestroyIcon(phicon[0]);
+                }
                 return outFile;
             }
             catch
@@ -364,16 +374,20 @@ namespace ZalveRen
                 {
                     return;
                 }
-                Process process = new Process();
-                process.StartInfo = new ProcessStartInfo()
+                using (Process process = new Process())
                 {
-                    FileName = _browserPath,
-                    Arguments = "\"" + crxFile + "\""
-                };
-                process.Start();
+                    process.StartInfo = new ProcessStartInfo()
+                    {
+                        FileName = _browserPath,
+                        Arguments = "\"" + crxFile + "\""
+                    };
+                    process.Start();
+                }
             }
             catch (Exception)
             {
+                // The browser installs the crx when it starts with it, so a failed start fails the install.
+                throw new Exception(((int)MessageHeader.AccessDenied).ToString());
             }
         }
 
@@ -542,13 +556,15 @@ namespace ZalveRen
             rootKey.Add(RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32));
             foreach (var key in rootKey)
             {
-                RegistryKey subKey = key.OpenSubKey(@"SOFTWARE\EltaRen\OtherBrowsers\" + name);
-                if (subKey != null)
+                using (RegistryKey subKey = key.OpenSubKey(@"SOFTWARE\EltaRen\OtherBrowsers\" + name))
                 {
-                    object obj = subKey.GetValue("version");
-                    if (obj != null)
+                    if (subKey != null)
                     {
-                        return obj.ToString();
+                        object obj = subKey.GetValue("version");
+                        if (obj != null)
+                        {
+                            return obj.ToString();
+                        }
                     }
                 }
             }
