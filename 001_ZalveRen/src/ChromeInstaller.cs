@@ -68,23 +68,23 @@ namespace ZalveRen
                     // and install for HKLM
                     using (RegistryKey profileList = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList"))
                     {
-                        foreach (var sid_ in profileList.GetSubKeyNames())
+                        foreach (var sid in profileList.GetSubKeyNames())
                         {
                             // Only SIDs with the S-1-5-21 prefix (domain and local accounts) are
                             // visited. This skips the built-in service profiles such as S-1-5-18.
-                            if (sid_.StartsWith("S-1-5-21"))
+                            if (sid.StartsWith("S-1-5-21"))
                             {
-                                using (RegistryKey subkey = profileList.OpenSubKey(sid_))
+                                using (RegistryKey subkey = profileList.OpenSubKey(sid))
                                 {
                                     string profileDir = (string)subkey.GetValue("ProfileImagePath");
                                     // The user's hive is loaded from the profile so the clean-up
                                     // can run even when that user is not logged on. The callback
                                     // receives that hive's root key.
-                                    RegistryApi.LoadFromProfile(sid_, profileDir, delegate (RegistryKey baseKey_)
+                                    RegistryApi.LoadFromProfile(sid, profileDir, delegate (RegistryKey userKey)
                                     {
-                                        int cleared = ClearOldVersion(baseKey_, Path.Combine(profileDir, "AppData", "Local"));
+                                        int cleared = ClearOldVersion(userKey, Path.Combine(profileDir, "AppData", "Local"));
                                         if (cleared != 0) throw new Exception(cleared.ToString());
-                                        RemoveAllHost(baseKey_);
+                                        RemoveAllHost(userKey);
                                     });
                                 }
                             }
@@ -131,7 +131,7 @@ namespace ZalveRen
                 {
                     Console.WriteLine(e);
                     OutputError(e.ToString());
-                    return 99; // unknwon error
+                    return 99; // unknown error
                 }
             }
 
@@ -166,19 +166,19 @@ namespace ZalveRen
             {
                 using (RegistryKey profileList = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList"))
                 {
-                    foreach (var sid_ in profileList.GetSubKeyNames())
+                    foreach (var sid in profileList.GetSubKeyNames())
                     {
-                        if (sid_.StartsWith("S-1-5-21"))
+                        if (sid.StartsWith("S-1-5-21"))
                         {
-                            using (RegistryKey subkey = profileList.OpenSubKey(sid_))
+                            using (RegistryKey subkey = profileList.OpenSubKey(sid))
                             {
                                 string profileDir = (string)subkey.GetValue("ProfileImagePath");
                                 // Each user's hive is cleared of the extension keys, and so is
                                 // that user's Chrome profile preferences. The HKLM entry is
                                 // cleared afterwards.
-                                RegistryApi.LoadFromProfile(sid_, profileDir, delegate (RegistryKey baseKey_)
+                                RegistryApi.LoadFromProfile(sid, profileDir, delegate (RegistryKey userKey)
                                 {
-                                    ClearOldVersion(baseKey_, Path.Combine(profileDir, "AppData", "Local"));
+                                    ClearOldVersion(userKey, Path.Combine(profileDir, "AppData", "Local"));
                                 });
                             }
                         }
@@ -674,17 +674,17 @@ namespace ZalveRen
                     Console.WriteLine("Secure Preferences found. open now.");
                     try
                     {
-                        String secure_content_trim = "";
+                        String secureContent = "";
                         JObject preferencesJson;
                         using (StreamReader file = File.OpenText(securePreferenceFile))
                         {
-                            secure_content_trim = file.ReadToEnd();
+                            secureContent = file.ReadToEnd();
                         }
 
                         // The entry is removed from both extensions.settings and its MAC in
                         // protection.macs. Removing only one of them would leave a settings entry
                         // without a matching hash, or the reverse.
-                        preferencesJson = JObject.Parse(secure_content_trim);
+                        preferencesJson = JObject.Parse(secureContent);
 
                         // remove extension entry from plain objects
                         try
@@ -724,14 +724,14 @@ namespace ZalveRen
                     Console.WriteLine("Preferences found. open now.");
                     try
                     {
-                        String content_trim = "";
+                        String content = "";
                         JObject preferencesJson;
                         using (StreamReader file = File.OpenText(preferenceFile))
                         {
-                            content_trim = file.ReadToEnd();
+                            content = file.ReadToEnd();
                         }
 
-                        preferencesJson = JObject.Parse(content_trim);
+                        preferencesJson = JObject.Parse(content);
 
                         // remove extension related entries from plain objects
                         try

@@ -45,11 +45,11 @@ namespace ZalveRen
                 if (ProcessExtensions.IsAdministrator())
                 {
                     var currentUser = ProcessExtensions.GetCurrentUser();
-                    var user1 = (Environment.UserDomainName + @"\" + Environment.UserName);
-                    if (string.Compare(user1, currentUser) != 0)
+                    var processUser = (Environment.UserDomainName + @"\" + Environment.UserName);
+                    if (string.Compare(processUser, currentUser) != 0)
                     {
                         if (Installer.MessageBox(IntPtr.Zero,
-                                string.Format($"{Messages.warnText}", user1, currentUser),
+                                string.Format($"{Messages.warnText}", processUser, currentUser),
                                 $"{Messages.warnCaption}", 0x44) == 7)
                         {
                             Environment.Exit(0);
@@ -71,8 +71,8 @@ namespace ZalveRen
                 var xpiPath = Helper.FindXpiFile(SourceDir);
 
                 // full path of the XPI plugin
-                var XPIDir = Path.Combine(SourceDir, xpiPath);
-                var parts = new FileInfo(XPIDir).Name.Split(new[] { '_', '.' });
+                var xpiFullPath = Path.Combine(SourceDir, xpiPath);
+                var parts = new FileInfo(xpiFullPath).Name.Split(new[] { '_', '.' });
                 if (parts.Length != 7)
                 {
                     throw new Exception(Convert.ToString((int)MessageHeader.UnsupportedXPI));
@@ -97,7 +97,7 @@ namespace ZalveRen
                             StartInfo =
                             {
                                 FileName = programPath,
-                                Arguments = '"' + XPIDir + '"',
+                                Arguments = '"' + xpiFullPath + '"',
                             }
                         }.Start();
                     }
@@ -271,8 +271,8 @@ namespace ZalveRen
             {
                 // The same naming rule as in Install applies: version parts at indexes 2 to 5. A
                 // shorter name reports InvalidFirefoxplugin, and Version is left unset.
-                var crxFileInfo = new FileInfo(Helper.FindXpiFile(dir));
-                var nameParts = crxFileInfo.Name.Split(new[] { '_', '.' });
+                var xpiFileInfo = new FileInfo(Helper.FindXpiFile(dir));
+                var nameParts = xpiFileInfo.Name.Split(new[] { '_', '.' });
                 try
                 {
                     info.Version = nameParts[2] + '.' + nameParts[3] + '.' + nameParts[4] + '.' + nameParts[5];

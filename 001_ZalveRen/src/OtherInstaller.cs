@@ -22,7 +22,7 @@ namespace ZalveRen
         private string _browserPath;
         private string _namePrefix = "ub";
         private string _displayName = "";
-        private string[] _buildinSupportBrowser = { "chrome", "firefox", "msedge", "360chrome", "360ChromeX", "360se", "InnerBrowser" };
+        private string[] _builtinSupportBrowser = { "chrome", "firefox", "msedge", "360chrome", "360ChromeX", "360se", "InnerBrowser" };
         public OtherInstaller(string browserPath)
         {
             _browserPath = browserPath;
@@ -38,7 +38,7 @@ namespace ZalveRen
             string fileName = Path.GetFileNameWithoutExtension(_browserPath);
             // Browsers already supported by name are rejected with code 55, so they do not get
             // duplicate entries.
-            if (_buildinSupportBrowser.Contains(fileName))
+            if (_builtinSupportBrowser.Contains(fileName))
             {
                 return 55;
             }
@@ -105,10 +105,10 @@ namespace ZalveRen
             }
             else
             {
-                var browserTempalte = Path.Combine(new string[] { SourceDir, "..", "..", "support", "BrowserTemplate" });
-                if (Directory.Exists(browserTempalte))
+                var browserTemplate = Path.Combine(new string[] { SourceDir, "..", "..", "support", "BrowserTemplate" });
+                if (Directory.Exists(browserTemplate))
                 {
-                    DirectoryInfo templateDir = new DirectoryInfo(browserTempalte);
+                    DirectoryInfo templateDir = new DirectoryInfo(browserTemplate);
                     templateDir.GetDirectories();
 
                     var supportDir = Path.Combine(new string[] { SourceDir, "..", "..", "support", fileName });
@@ -268,11 +268,11 @@ namespace ZalveRen
                 MD5 md5 = MD5.Create();
                 // The file name is an MD5 hex of the path, so each path maps to a stable icon file
                 // that is overwritten on re-extraction.
-                byte[] packBuffer = md5.ComputeHash(Encoding.Default.GetBytes(_browserPath));
+                byte[] hash = md5.ComputeHash(Encoding.Default.GetBytes(_browserPath));
                 StringBuilder stringBuilder = new StringBuilder();
-                for (int i = 0; i < packBuffer.Length; i++)
+                for (int i = 0; i < hash.Length; i++)
                 {
-                    stringBuilder.Append(packBuffer[i].ToString("x2"));
+                    stringBuilder.Append(hash[i].ToString("x2"));
                 }
                 string iconName = stringBuilder.ToString() + ".png";
                 string targetDir = Path.Combine(new string[] { SourceDir, "..", "..", "resources" });

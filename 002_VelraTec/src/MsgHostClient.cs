@@ -17,7 +17,7 @@ namespace VelraTec
         /// </summary>
         volatile static int _requestId = 0;
         private readonly object _lock = new object();
-        volatile bool _websockedConnected;
+        volatile bool _websocketConnected;
         volatile bool _websocketConnecting;
         private WebSocket _webSocket;
         private IntPtr _browserWnd = IntPtr.Zero;
@@ -139,7 +139,7 @@ namespace VelraTec
                 finally
                 {
                     _webSocket = null;
-                    _websockedConnected = false;
+                    _websocketConnected = false;
                 }
             }
 
@@ -169,7 +169,7 @@ namespace VelraTec
                    // full 3 seconds.
                    _connectEvent.WaitOne(3000);
                    this._websocketConnecting = false;
-                   if (!this._websockedConnected)
+                   if (!this._websocketConnected)
                    {
                        // An exception thrown in the task reaches the caller as an
                        // AggregateException from Wait below and is rethrown as a TimeoutException.
@@ -198,7 +198,7 @@ namespace VelraTec
             // Callers that find the socket down wait for one connect and then use its socket.
             lock (_lock)
             {
-                if (this._webSocket == null || !this._webSocket.IsAlive || !this._websockedConnected)
+                if (this._webSocket == null || !this._webSocket.IsAlive || !this._websocketConnected)
                 {
                     this.ConnectMessagingHost();
                     // The version is re-read after every reconnect because the connected host may now
@@ -210,13 +210,13 @@ namespace VelraTec
 
         private void _webSocket_OnOpen(object sender, EventArgs e)
         {
-            this._websockedConnected = true;
+            this._websocketConnected = true;
             _connectEvent.Set();
         }
 
         private void _webSocket_OnClose(object sender, CloseEventArgs e)
         {
-            this._websockedConnected = false;
+            this._websocketConnected = false;
             if (this._websocketConnecting)
             {
                 _connectEvent.Set();
@@ -293,10 +293,10 @@ namespace VelraTec
                 // On timeout the entry is dropped, so a late reply is ignored.
                 if (waiter.WaitOne(iTimeout))
                 {
-                    CommandObject obj2;
-                    if (_commandObjects.TryRemove(id, out obj2))
+                    CommandObject completed;
+                    if (_commandObjects.TryRemove(id, out completed))
                     {
-                        JObject result = obj2.Result;
+                        JObject result = completed.Result;
                         if (result.ContainsKey("retCode") && result.Value<int>("retCode") == 0)
                         {
                             failHandler?.Invoke(result);
@@ -777,7 +777,7 @@ namespace VelraTec
                 ["getAllItems"] =  getAllItems,
                 ["itemsToSelect"] = itemsToSelect
             };
-            JArray selctedItems = new JArray();
+            JArray selectedItems = new JArray();
             Action<JObject> successAction = result =>
             {
                 var retCode = result.Value<int>("retCode");
@@ -794,12 +794,12 @@ namespace VelraTec
                 }
                 else
                 {
-                    selctedItems = result.Value<JArray>("selectedItems");
+                    selectedItems = result.Value<JArray>("selectedItems");
                 }
             };
 
             ExecuteCommand(jCommand, successAction);
-            return selctedItems;
+            return selectedItems;
         }
 
         public JArray HtmlGetSelectedItems(int tabId, string customId, int getAllItems = 0, string itemMode = "text")
@@ -812,7 +812,7 @@ namespace VelraTec
                 ["getAllItems"] = getAllItems,
                 ["itemMode"] = itemMode
             };
-            JArray selctedItems = new JArray();
+            JArray selectedItems = new JArray();
             Action<JObject> successAction = result =>
             {
                 var retCode = result.Value<int>("retCode");
@@ -827,12 +827,12 @@ namespace VelraTec
                 }
                 else
                 {
-                    selctedItems = result.Value<JArray>("selectedItems");
+                    selectedItems = result.Value<JArray>("selectedItems");
                 }
             };
 
             ExecuteCommand(jCommand, successAction);
-            return selctedItems;
+            return selectedItems;
         }
 
         public void HtmlSetSelectedItems(int tabId, string customId, JArray itemsToSelect = null, string itemMode = "text")

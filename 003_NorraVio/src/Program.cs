@@ -28,7 +28,7 @@ namespace NorraVio
         [STAThread]
         static void Main(string[] args)
         {
-            string locahost = "127.0.0.1";
+            string localhost = "127.0.0.1";
             int port = 0;
             string browser = "chrome";
             string browserPath = "chrome.exe";
@@ -41,11 +41,11 @@ namespace NorraVio
 
                 if (processName == "cmd")
                 {
-                    var proc2 = ParentProcessUtilities.GetParentProcess(parentProc.Handle);
-                    if (proc2 != null)
+                    var grandParent = ParentProcessUtilities.GetParentProcess(parentProc.Handle);
+                    if (grandParent != null)
                     {
-                        processName = proc2.ProcessName.ToLower();
-                        browserPath = proc2.MainModule.FileName;
+                        processName = grandParent.ProcessName.ToLower();
+                        browserPath = grandParent.MainModule.FileName;
                     }
                 }
 
@@ -71,7 +71,7 @@ namespace NorraVio
             var mutex = new Mutex(true, @"ELTAREN_MSGHOT_V5_" + browser, out createdNew);
             if (!createdNew) Environment.Exit(0);
 
-            var clientConnetions = new ConcurrentDictionary<int, IWebSocketConnection>();
+            var clientConnections = new ConcurrentDictionary<int, IWebSocketConnection>();
 
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
@@ -105,7 +105,7 @@ namespace NorraVio
                 }
             }
             var pluginMessager = new PluginMessager();
-            MessageHandler messagerHandler = new MessageHandler(pluginMessager);
+            MessageHandler messageHandler = new MessageHandler(pluginMessager);
 
             FleckLog.LogAction = (level, message, ex) =>
             {
@@ -114,7 +114,7 @@ namespace NorraVio
             _browser = browser;
 
             WriteLog("Start server for " + browser);
-            var server = new WebSocketServer(string.Format("ws://{0}:{1}", locahost, port));
+            var server = new WebSocketServer(string.Format("ws://{0}:{1}", localhost, port));
             CallbackManager callbackManager = new CallbackManager();
             server.Start(socket =>
             {
@@ -127,13 +127,13 @@ namespace NorraVio
                         socket.Close();
                         return;
                     }
-                    clientConnetions.TryAdd(socketInfo.ClientPort, socket);
+                    clientConnections.TryAdd(socketInfo.ClientPort, socket);
                     WriteLog($"[WsServer] Application connected @ {socketInfo.ClientIpAddress}:{socketInfo.ClientPort}");
                 };
                 socket.OnClose = () =>
                 {
                     IWebSocketConnection socketRemoved;
-                    if (clientConnetions.TryRemove(socketInfo.ClientPort, out socketRemoved) && socketRemoved != null)
+                    if (clientConnections.TryRemove(socketInfo.ClientPort, out socketRemoved) && socketRemoved != null)
                     {
                         socketRemoved.Close();
                     }
@@ -142,7 +142,7 @@ namespace NorraVio
                 socket.OnError = e =>
                 {
                     IWebSocketConnection socketRemoved;
-                    if (clientConnetions.TryRemove(socketInfo.ClientPort, out socketRemoved) && socketRemoved != null)
+                    if (clientConnections.TryRemove(socketInfo.ClientPort, out socketRemoved) && socketRemoved != null)
                     {
                         socketRemoved.Close();
                     }
@@ -204,10 +204,10 @@ namespace NorraVio
                 };
             });
 
-            var w = plugins[browser]();
-            (w as IPortOperator).WritePort(server.Port);
+            var portOperator = plugins[browser]();
+            (portOperator as IPortOperator).WritePort(server.Port);
             WriteLog(string.Format("bind port = {0}", server.Port));
-            var lcoalEvent = new ManualResetEvent(false);
+            var stopEvent = new ManualResetEvent(false);
             int id = 0;
             var onBridgeChanged = pluginMessager.BuildRequest(new JObject { ["commandName"] = "OnBridgeChanged" }.ToString(Formatting.None), ref id);
             pluginMessager.SendRequest(onBridgeChanged);
@@ -233,7 +233,7 @@ namespace NorraVio
                             }
                             else
                             {
-                                messagerHandler.HandleCommand(message);
+                                messageHandler.HandleCommand(message);
                             }
                         }
                         catch (Exception e)
@@ -243,7 +243,7 @@ namespace NorraVio
 
                     }
                 }
-                lcoalEvent.Set();
+                stopEvent.Set();
                 #endregion
             });
             receiver.Start();
@@ -259,14 +259,14 @@ namespace NorraVio
                 {
                     WriteLog(e.ToString());
                 }
-                lcoalEvent.Set();
+                stopEvent.Set();
                 #endregion
             });
             sender.Start();
 
-            lcoalEvent.WaitOne(-1);
+            stopEvent.WaitOne(-1);
             //关闭所有连接的客户端
-            foreach (var client in clientConnetions.Values)
+            foreach (var client in clientConnections.Values)
             {
                 try
                 {
@@ -280,7 +280,7 @@ namespace NorraVio
             }
             WriteLog("Process exited due to all " + browser + " closed");
 
-            (w as IDisposable).Dispose();
+            (portOperator as IDisposable).Dispose();
             GC.KeepAlive(mutex);
         }
 
