@@ -51,12 +51,12 @@ namespace ZalveRen
                     }
                     catch (Exception)
                     {
-                        Console.Error.WriteLine(14);
+                        Console.Error.WriteLine((int)MessageHeader.InvalidCRX);
                     }
                 }
                 catch (Exception)
                 {
-                    Console.Error.WriteLine(3);
+                    Console.Error.WriteLine((int)MessageHeader.VersionNotFound);
                 }
 
                 var hostFileName = Path.Combine(sourceDir, "EltaRenMsgHost.exe");
@@ -67,7 +67,7 @@ namespace ZalveRen
                 }
                 else
                 {
-                    Console.Error.WriteLine(3);
+                    Console.Error.WriteLine((int)MessageHeader.VersionNotFound);
                 }
             }
 

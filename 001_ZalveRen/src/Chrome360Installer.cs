@@ -88,7 +88,7 @@ namespace ZalveRen
                 }
                 catch (Exception)
                 {
-                    return 7; // ACCESS_DENIED
+                    return (int)MessageHeader.AccessDenied;
                 }
             }
 
@@ -142,8 +142,7 @@ namespace ZalveRen
             string[] crxFileInfo = fileName.Split(new[] { '_', '.' });
             if (crxFileInfo.Length != 6)
             {
-                int errCode = 14;
-                throw new Exception(errCode.ToString());
+                throw new Exception(Convert.ToString((int)MessageHeader.UnsupportedCRX));
             }
             string version = crxFileInfo[1] + "." + crxFileInfo[2] + "." + crxFileInfo[3] + "." + crxFileInfo[4];
 

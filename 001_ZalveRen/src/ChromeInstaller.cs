@@ -299,8 +299,8 @@ namespace ZalveRen
                 if (string.Compare(user, currentUser) != 0)
                 {
                     if (Installer.MessageBox(IntPtr.Zero,
-                            string.Format($"{Messages.warnText}", user, currentUser),
-                            $"{Messages.warnCaption}", 0x44) == 7)
+                            string.Format(Messages.warnText, user, currentUser),
+                            Messages.warnCaption, 0x44) == 7)
                     {
                         Environment.Exit(0);
                     }
@@ -634,7 +634,7 @@ namespace ZalveRen
                 catch (Exception)
                 {
                     //can not clear current version
-                    return 7; // can not access to registry
+                    return (int)MessageHeader.AccessDenied;
                 }
             }
             return 0;

@@ -26,8 +26,7 @@ namespace ZalveRen
                 // returns 2 instead of attempting it and failing partway.
                 if (!ProcessExtensions.IsAdministrator() && user == InstallUser.Global)
                 {
-                    ret = 2;
-                    return ret;
+                    return 2;
                 }
                 if (user == InstallUser.Global)
                 {
@@ -107,8 +106,7 @@ namespace ZalveRen
             string[] crxFileInfo = fileName.Split(new[] { '_', '.' });
             if (crxFileInfo.Length != 6)
             {
-                int errCode = 14;
-                throw new Exception(errCode.ToString());
+                throw new Exception(Convert.ToString((int)MessageHeader.UnsupportedCRX));
             }
             string crxVersion = crxFileInfo[1] + "." + crxFileInfo[2] + "." + crxFileInfo[3] + "." + crxFileInfo[4];
             try
@@ -143,20 +141,17 @@ namespace ZalveRen
             catch (UnauthorizedAccessException ex)
             {
                 Console.WriteLine(ex);
-                int errCode = 7;
-                throw new Exception(errCode.ToString());
+                throw new Exception(Convert.ToString((int)MessageHeader.AccessDenied));
             }
             catch (System.Security.SecurityException ex)
             {
                 Console.WriteLine(ex);
-                int errCode = 7;
-                throw new Exception(errCode.ToString());
+                throw new Exception(Convert.ToString((int)MessageHeader.AccessDenied));
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                int errCode = 4;
-                throw new Exception(errCode.ToString());
+                throw new Exception(Convert.ToString((int)MessageHeader.FailedOnCopyCRX));
             }
         }
 
@@ -268,7 +263,7 @@ namespace ZalveRen
                 }
                 catch (Exception)
                 {
-                    return 7; // ACCESS_DENIED
+                    return (int)MessageHeader.AccessDenied;
                 }
             }
             return 0;

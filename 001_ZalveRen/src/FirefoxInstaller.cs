@@ -49,8 +49,8 @@ namespace ZalveRen
                     if (string.Compare(processUser, currentUser) != 0)
                     {
                         if (Installer.MessageBox(IntPtr.Zero,
-                                string.Format($"{Messages.warnText}", processUser, currentUser),
-                                $"{Messages.warnCaption}", 0x44) == 7)
+                                string.Format(Messages.warnText, processUser, currentUser),
+                                Messages.warnCaption, 0x44) == 7)
                         {
                             Environment.Exit(0);
                         }
@@ -256,7 +256,7 @@ namespace ZalveRen
             }
             catch (Exception e)
             {
-                return 7; // can not access to registry
+                return (int)MessageHeader.AccessDenied;
             }
 
             return 16; // no need to uninstall UbMsgHost

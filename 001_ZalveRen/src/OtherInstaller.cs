@@ -52,11 +52,9 @@ namespace ZalveRen
 				'_',
 				'.'
 			});
-            bool invalidName = crxFileInfo.Length != 6;
-            if (invalidName)
+            if (crxFileInfo.Length != 6)
             {
-                int errCode = 14;
-                throw new Exception(errCode.ToString());
+                throw new Exception(Convert.ToString((int)MessageHeader.UnsupportedCRX));
             }
             string crxVersion = crxFileInfo[1] + "." + crxFileInfo[2] + "." + crxFileInfo[3] + "." + crxFileInfo[4];
 
@@ -173,7 +171,7 @@ namespace ZalveRen
             }
             catch
             {
-                return 7;
+                return (int)MessageHeader.AccessDenied;
             }
 
             string filename = Path.GetFileNameWithoutExtension(_browserPath);
@@ -360,11 +358,9 @@ namespace ZalveRen
                     '_',
                     '.'
                 });
-            bool invalidName = crxFileInfo.Length != 6;
-            if (invalidName)
+            if (crxFileInfo.Length != 6)
             {
-                int errCode = 14;
-                throw new Exception(errCode.ToString());
+                throw new Exception(Convert.ToString((int)MessageHeader.UnsupportedCRX));
             }
             string crxVersion = crxFileInfo[1] + "." + crxFileInfo[2] + "." + crxFileInfo[3] + "." + crxFileInfo[4];
 

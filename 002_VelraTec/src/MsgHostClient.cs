@@ -282,7 +282,7 @@ namespace VelraTec
             {
                 // Ids are the counter as a string, e.g. the seventh request is sent with uuid "7".
                 var id = this.GetRequestId().ToString();
-                jCommand["uuid"] = id.ToString();
+                jCommand["uuid"] = id;
                 string name = jCommand.Value<string>("commandName");
                 CommandObject commandObj = new CommandObject { Waiter = waiter, ExceptionOnError = exceptionOnError };
                 if (!_commandObjects.ContainsKey(id))
@@ -664,8 +664,6 @@ namespace VelraTec
             object jObject = null;
             Action<JObject> successAction = result =>
             {
-                var retCode = result.Value<int>("retCode");
-
                 // A script error is raised as an exception. If retCode is 0 this handler is not
                 // called at all and null is returned.
                 if (result.Value<int>("isScriptErr") == 1)

@@ -48,7 +48,7 @@ namespace NorraVio
             ref IntPtr ChildrenReturn,
             ref UInt32 nChildren);
 
-        public static Window InvalidWindow = new Window(18446744073709551615);
+        public static Window InvalidWindow = new Window(ulong.MaxValue);
 
         public static Status XGetWindowName(IntPtr display, Window w, out string name)
         {
