@@ -377,7 +377,7 @@ namespace ZalveRen
             // The manifest version must be 2 or 3. Version 2 picks CRX_ID_MV2 and version 3 picks
             // CRX_ID_MV3; any other value throws IndexOutOfRange, which is not inside the try
             // below.
-            string CRX_ID = new[] { CRX_ID_MV2, CRX_ID_MV3 }[GetManifestVersion() - 2];
+            string crxId = new[] { CRX_ID_MV2, CRX_ID_MV3 }[GetManifestVersion() - 2];
             string crxFilePath = Helper.FindCrxFile(SourceDir, GetManifestVersion());
             var parts = new FileInfo(crxFilePath).Name.Split(new[] { '_', '.' });
             // Six parts means name_a_b_c_d.crx: one name segment, four version numbers, and the
@@ -413,7 +413,7 @@ namespace ZalveRen
 
                 Installer.SetAccessControl(localPath);
 
-                string crxKey = @"Software\Google\Chrome\Extensions\" + CRX_ID;
+                string crxKey = @"Software\Google\Chrome\Extensions\" + crxId;
                 using (RegistryKey key = baseKey.CreateSubKey(crxKey))
                 {
                     key?.SetValue(@"path", localPath);
@@ -617,7 +617,7 @@ namespace ZalveRen
         /// </summary>
         private static int ClearOldVersion(RegistryKey baseKey, string appDataDir)
         {
-            foreach (string CRX_ID in new[] { CRX_ID_MV2, CRX_ID_MV3 })
+            foreach (string crxId in new[] { CRX_ID_MV2, CRX_ID_MV3 })
             {
                 //clear old version and preferences
                 try
@@ -625,11 +625,11 @@ namespace ZalveRen
                     String extensionsKey = @"Software\Google\Chrome\Extensions";
                     using (RegistryKey subKey = baseKey.OpenSubKey(extensionsKey, true))
                     {
-                        if (subKey != null && subKey.GetSubKeyNames().Contains(CRX_ID))
-                            subKey.DeleteSubKey(CRX_ID);
+                        if (subKey != null && subKey.GetSubKeyNames().Contains(crxId))
+                            subKey.DeleteSubKey(crxId);
                     }
 
-                    ClearPreference(Path.Combine(appDataDir, "Google", "Chrome", "User Data"), CRX_ID);
+                    ClearPreference(Path.Combine(appDataDir, "Google", "Chrome", "User Data"), crxId);
                 }
                 catch (Exception)
                 {

@@ -336,8 +336,8 @@ namespace NorraVio
                 {
                     if (key != null)
                     {
-                        string[] valueNames = key.GetSubKeyNames();
-                        if (valueNames.Contains("dcpbjfdnadeepmhmbbdifjnfhgaaiini"))
+                        string[] subKeyNames = key.GetSubKeyNames();
+                        if (subKeyNames.Contains("dcpbjfdnadeepmhmbbdifjnfhgaaiini"))
                         {
                             return true;
                         }
@@ -352,20 +352,20 @@ namespace NorraVio
 
         private static string GetBrowserPathByName(string name)
         {
-            var checkPath = new List<RegistryKey>();
-            checkPath.Add(Registry.CurrentUser);
+            var hives = new List<RegistryKey>();
+            hives.Add(Registry.CurrentUser);
             if (Environment.Is64BitOperatingSystem)
-                checkPath.Add(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64));
-            checkPath.Add(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32));
+                hives.Add(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64));
+            hives.Add(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32));
 
-            foreach (var _checkPath in checkPath)
+            foreach (var hive in hives)
             {
-                var baseKey = _checkPath.OpenSubKey(@"SOFTWARE\EltaRen\OtherBrowsers\" + name);
-                if (baseKey != null)
+                var browserKey = hive.OpenSubKey(@"SOFTWARE\EltaRen\OtherBrowsers\" + name);
+                if (browserKey != null)
                 {
                     try
                     {
-                        return (string)baseKey.GetValue("location");
+                        return (string)browserKey.GetValue("location");
                     }
                     catch (Exception)
                     {
@@ -373,7 +373,7 @@ namespace NorraVio
                     }
                     finally
                     {
-                        baseKey.Close();
+                        browserKey.Close();
                     }
                 }
             }
